@@ -163,10 +163,10 @@ namespace JalleDor
 
 		private string GetTempINIFileName()
 		{
-			// The returned name gets ".ini" appended, e.g. "tmp1A2B.tmp" becomes
-			// "tmp1A2B.tmp.ini", so the written file has a different name from the one created
-			// here.
+			// The created file is moved to its name with ".ini" appended, e.g. "tmp1A2B.tmp" becomes
+			// "tmp1A2B.tmp.ini", so the name stays reserved and the one file is deleted after the run.
 			string str = Path.GetTempFileName();
+			File.Move(str, str + ".ini");
 			str += ".ini";
 
 			return str;

@@ -53,13 +53,14 @@ namespace JalleDor.Tests
 		}
 
 		[Fact]
-		public void WritesInlineBuildVarsToATemporaryINI()
+		public void WritesInlineBuildVarsToATemporaryINIAndDeletesIt()
 		{
 			string tmp = NewDir();
 			var (code, output) = MSBuild(tmp, "BuildVars=\"Version=2.0;Name=Other App\"", "LogFile=");
 			Assert.Equal(0, code);
 			Assert.Contains("Version=2.0", ToolOutput(output));
 			Assert.Contains("Name=Other App", ToolOutput(output));
+			Assert.Empty(Directory.EnumerateFileSystemEntries(tmp));
 		}
 
 		[Fact]
