@@ -103,10 +103,12 @@ namespace JalleDor
 			// start process
 			if ( proc.Start() )
 			{
-				// Read standard output to the end before waiting, so the tool cannot stall on a
-				// full output pipe while this task waits for it to exit.
+				// Read standard error in the background and standard output to the end before waiting,
+				// so the tool cannot stall on either full pipe while this task waits for it to exit.
+				System.Threading.Tasks.Task<string> errorOutput = proc.StandardError.ReadToEndAsync();
 				Log.LogMessage( proc.StandardOutput.ReadToEnd() );
 				proc.WaitForExit();
+				Log.LogMessage( errorOutput.Result );
 			}
 
 			Log.LogMessage("MSIFACT return code: " + proc.ExitCode);
@@ -123,6 +125,8 @@ namespace JalleDor
 			{
 				Log.LogError("MSI Factory.exe failed with return code " + proc.ExitCode);
 			}
+
+			proc.Close();
 
 			// A nonzero exit code has just logged an error, so this returns false for it as well
 			// as for any earlier logged error.

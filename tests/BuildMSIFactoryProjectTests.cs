@@ -76,12 +76,20 @@ namespace JalleDor.Tests
 		[InlineData("MSIFactoryExePath=/missing/setup-tool", "Cannot find MSI Factory.exe: /missing/setup-tool")]
 		[InlineData("ProjectFilePath=/missing/MySetup.xml", "Cannot find project file: /missing/MySetup.xml")]
 		[InlineData("VarsINIFile=/missing/vars.ini", "Cannot find variables INI file: /missing/vars.ini")]
-		[InlineData("BuildVars=\"Version=2.0;not a pair\"", "MSI Factory.exe failed with return code 1")]
 		public void FailsTheBuildWithTheTasksOwnError(string property, string error)
 		{
 			var (code, output) = MSBuild(null, property, "LogFile=");
 			Assert.NotEqual(0, code);
 			Assert.Contains("error : " + error, output);
+		}
+
+		[Fact]
+		public void LogsTheToolsErrorOutputAndFailsOnItsReturnCode()
+		{
+			var (code, output) = MSBuild(null, "BuildVars=\"Version=2.0;not a pair\"", "LogFile=");
+			Assert.NotEqual(0, code);
+			Assert.Contains("Not a key=value line in", output);
+			Assert.Contains("error : MSI Factory.exe failed with return code 1", output);
 		}
 	}
 }
